@@ -290,3 +290,10 @@ public sealed class MetadataCache
         public bool IsExpired(TimeSpan ttl) => DateTime.UtcNow - StoredUtc > ttl;
     }
 }
+
+internal static class ConcurrentDictionaryExtensions
+{
+    /// <summary>Usuwa wpis tylko wtedy, gdy klucz wciąż wskazuje tę samą wartość.</summary>
+    public static bool TryRemove<TKey, TValue>(this ConcurrentDictionary<TKey, TValue> map, KeyValuePair<TKey, TValue> pair)
+        => ((ICollection<KeyValuePair<TKey, TValue>>)map).Remove(pair);
+}

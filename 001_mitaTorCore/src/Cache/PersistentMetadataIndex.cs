@@ -379,7 +379,7 @@ public sealed class PersistentMetadataIndex {
     /// </summary>
     public void SetListing(string path, IEnumerable<DriveItem?>? items) {
         var parentKey = Klucz(path);
-        IReadOnlyList<DriveItem?> lista = items as IReadOnlyList<DriveItem?> ?? items?.ToList() ?? Array.Empty<DriveItem>();
+        IReadOnlyList<DriveItem?> lista = items as IReadOnlyList<DriveItem?> ?? items?.ToList() ?? (IReadOnlyList<DriveItem?>)Array.Empty<DriveItem>();
         lock (_gate) {
             List<string> staliDzieci;
             if (_dzieci.TryGetValue(parentKey, out var staliDzieciExisting) && staliDzieciExisting.Count > 0) {
