@@ -335,7 +335,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     {
         // A missing driver only triggers a warning here. Startup continues, and a later mount
         // attempt reports DokanMissingException on its own path.
-        if (!DokanDetector.IsDriverInstalled())
+        if (!MitaTorMounter.IsDokanDriverInstalled())
         {
             PokazBrakDokana();
         }
