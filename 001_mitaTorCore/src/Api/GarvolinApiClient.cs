@@ -68,10 +68,11 @@ public sealed class GarvolinApiClient : IGarvolinApiClient
             await WyslijAsync<GarvolinSession>(HttpMethod.Get, "auth/me", null, ct).ConfigureAwait(false);
             return true;
         }
-        catch (GarvolinApiException ex) when (ex.IsAuthError)
+        catch (GarvolinApiException ex)
         {
             Volatile.Write(ref _session, null);
-            return false;
+            if (ex.IsAuthError) return false;
+            throw;
         }
     }
 
