@@ -84,8 +84,9 @@ public sealed class ContentCache
                 ct.ThrowIfCancellationRequested();
                 try
                 {
+                    var dlugosc = plik.Length;
                     plik.Delete();
-                    razem -= plik.Length;
+                    razem -= dlugosc;
                 }
                 catch (Exception ex)
                 {
