@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace mitaTor.Core;
 
@@ -17,11 +18,14 @@ public sealed class AppSettings
 
     public string ApiBaseUrl { get; set; } = "http://127.0.0.1:5780/";
 
+    [JsonIgnore]
     public char DriveLetterChar => string.IsNullOrWhiteSpace(DriveLetter) ? 'E' : char.ToUpperInvariant(DriveLetter.Trim()[0]);
 
+    [JsonIgnore]
     public long CacheLimitBytes => CacheLimitGb * 1024L * 1024 * 1024;
 
     /// <summary>Punkt montowania, np. <c>E:\</c>.</summary>
+    [JsonIgnore]
     public string MountRoot => $"{DriveLetterChar}:\\";
 
     public AppSettings Clone() => (AppSettings)MemberwiseClone();
