@@ -71,7 +71,7 @@ public sealed class FileSystemTests : IDisposable
     [Fact]
     public async Task RenameMoveAndDelete_ReachTheServer()
     {
-        var (_, dokan, _) = await ZamontujAsync();
+        var (fs, dokan, _) = await ZamontujAsync();
         Assert.Equal(DokanResult.Success, dokan.MakeDirectory("dok"));
         Assert.Equal(DokanResult.Success, dokan.MakeDirectory("archiwum"));
         dokan.Write("dok/a.txt", new MemoryStream(new byte[] { 7 }));
@@ -91,6 +91,13 @@ public sealed class FileSystemTests : IDisposable
         Assert.Equal(DokanResult.Success, dokan.Delete("dok"));
         Assert.False(Directory.Exists(_serwer.DataFile("dok")));
         Assert.Equal(DokanResult.FileNotFound, dokan.Read("dok/b.txt", new MemoryStream()));
+
+        var nowy = new StandInFileInfo();
+        fs.CreateFile(@"\archiwum\nowy.txt", DokanNet.FileAccess.GenericWrite, FileShare.None, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, nowy);
+        fs.WriteFile(@"\archiwum\nowy.txt", new byte[] { 9 }, out _, 0, nowy);
+        Assert.Equal(DokanResult.FileExists, fs.MoveFile(@"\archiwum\nowy.txt", @"\archiwum\c.txt", false, nowy));
+        fs.Cleanup(@"\archiwum\nowy.txt", nowy);
+        Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(_serwer.DataFile("archiwum/c.txt")));
     }
 
     [Fact]

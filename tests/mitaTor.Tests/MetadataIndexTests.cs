@@ -116,6 +116,8 @@ public class MetadataIndexTests
         Assert.False(cache.TryGetItem("a/plik.txt", out _));
         Assert.False(cache.TryGetDirectory("a", out _));
         Assert.True(cache.TryGetDirectory("a/b", out _));
+        cache.InvalidateDirectory("a/b");
+        Assert.False(cache.TryGetDirectory("a/b", out _));
 
         cache.ApplyMove("a/b", "q/b");
         Assert.False(cache.TryGetItem("a/b/c.txt", out _));

@@ -102,5 +102,11 @@ public class SyncTests
         var wczytany = new PersistentMetadataIndex(serwer.Dir.File("index.json"));
         Assert.True(wczytany.Load(anna.Session.UserId));
         Assert.Equal(kursor, wczytany.Cursor);
+
+        var niepelny = new PersistentMetadataIndex(serwer.Dir.File("index2.json"));
+        var zBledem = new IndexBootstrapper(anna, niepelny);
+        zBledem.Progress += (_, _) => Directory.Delete(serwer.DataFile("a"), true);
+        Assert.False(await zBledem.RunAsync());
+        Assert.True(IndexBootstrapper.PotrzebnyObchod(niepelny));
     }
 }

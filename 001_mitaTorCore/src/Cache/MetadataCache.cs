@@ -208,6 +208,8 @@ public sealed class MetadataCache
     {
         var key = DrivePathUtil.Normalize(path);
         _directories.TryRemove(key, out _);
+        // The index keeps the entries but loses the complete mark, so the listing is asked for again.
+        _index?.MarkStale(key);
     }
 
     public void InvalidateAll()

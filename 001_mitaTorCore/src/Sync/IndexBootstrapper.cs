@@ -233,6 +233,15 @@ public sealed class IndexBootstrapper
             return false;
         }
 
+        // A directory whose listing failed was skipped with its subtree, so the root loses its
+        // complete mark and the next start walks again; the cursor stays unsaved.
+        if (bledow > 0)
+        {
+            _index.MarkStale(string.Empty);
+            _index.SaveIfDirty();
+            return false;
+        }
+
         // Kursor zapisuje się DOPIERO po pełnym obejściu — przerwany obchód nie zostawia
         // kursora bez kompletnego indeksu.
         _index.Cursor = kursor;

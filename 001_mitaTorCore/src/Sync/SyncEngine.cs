@@ -208,11 +208,20 @@ public sealed class SyncEngine : IAsyncDisposable
     /// </summary>
     public async Task ResetBaselineAsync(CancellationToken ct = default)
     {
-        _hasCursor = false;
-        Interlocked.Exchange(ref _cursor, 0);
-        _cursorStore.Clear();
-        _metadataCache.InvalidateAll();
-        await EnsureCursorAsync(ct).ConfigureAwait(false);
+        // Waits for a running cycle, so it cannot write its cursor over the reset.
+        await _cycleGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            _hasCursor = false;
+            Interlocked.Exchange(ref _cursor, 0);
+            _cursorStore.Clear();
+            _metadataCache.InvalidateAll();
+            await EnsureCursorAsync(ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _cycleGate.Release();
+        }
     }
 
     private async Task RunLoopAsync(CancellationToken ct)

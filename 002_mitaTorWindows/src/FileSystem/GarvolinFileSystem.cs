@@ -667,6 +667,12 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                     // name.
                     if (handle.Dirty && !handle.ExistedOnServer)
                     {
+                        // Without replace an existing target is kept, as Cleanup would upload over it.
+                        if (!replace && GetItem(to) is not null)
+                        {
+                            return DokanResult.FileExists;
+                        }
+
                         // Plik utworzony lokalnie i jeszcze niewysłany: wystarczy zmienić ścieżkę w uchwycie,
                         // wysyłka nastąpi od razu pod nową nazwą.
                         handle.ApiPath = to;

@@ -151,8 +151,9 @@ internal static class LateBinding
         {
             await zadanie.ConfigureAwait(false);
             var typZadania = zadanie.GetType();
-            // Only a Task<T> carries a result; a plain Task yields null after completion.
-            if (typZadania.IsGenericType)
+            // Only a declared Task<T> carries a result; a plain Task yields null after completion,
+            // even when the runtime task type is generic.
+            if (metoda.ReturnType.IsGenericType)
             {
                 return typZadania.GetProperty("Result")?.GetValue(zadanie);
             }

@@ -529,7 +529,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     /// <summary>
     /// A double click, or a show-window signal, opens the drive when it is mounted. Otherwise it
-    /// mounts when signed in, or asks for login when not.
+    /// mounts when signed in and no mount is under way, or asks for login when not signed in.
     /// </summary>
     private void ObsluzGlowneKlikniecie()
     {
@@ -540,7 +540,11 @@ public sealed class TrayApplicationContext : ApplicationContext
         else if (_klient?.IsAuthenticated == true)
         {
             // This is fire-and-forget, because ZamontujAsync catches and reports its own failures.
-            _ = ZamontujAsync(pokazDymekPoSukcesie: true);
+            // While "Łączenie..." a mount is already in progress, so no second one is started.
+            if (_stan != ConnectionState.Laczenie)
+            {
+                _ = ZamontujAsync(pokazDymekPoSukcesie: true);
+            }
         }
         else
         {
