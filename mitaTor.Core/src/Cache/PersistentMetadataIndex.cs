@@ -155,7 +155,7 @@ public sealed class PersistentMetadataIndex {
                         continue; // pomiń wpis o niekanonicznej ścieżce
                     }
 
-                    DodajBezBlokady(dto.Path, dto.IsFolder, dto.Size, NaUtc(dto.ModifiedUtc), dto.ETag2);
+                    DodajBezBlokady(dto.Path, dto.IsFolder, dto.Size, NaUtc(dto.ModifiedUtc), dto.ETag);
                 }
 
                 foreach (var klucz in plik.PelneKatalogi ?? new List<string>()) {
@@ -215,7 +215,7 @@ public sealed class PersistentMetadataIndex {
                     IsFolder = w.Folder,
                     Size = w.Rozmiar,
                     ModifiedUtc = w.Zmodyfikowano,
-                    ETag2 = w.ETag,
+                    ETag = w.ETag,
                 }).ToList(),
                 PelneKatalogi = _pelne.ToList(),
             };
@@ -653,7 +653,7 @@ public sealed class PersistentMetadataIndex {
         public DateTime? ModifiedUtc { get; set; }
 
         [JsonPropertyName("E")]
-        public string? ETag2 { get; set; }
+        public string? ETag { get; set; }
 
         [JsonPropertyName("P")]
         public string Path { get; set; } = string.Empty;
