@@ -845,7 +845,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
         // The volume reports itself as NTFS with 255-character names. It only preserves case, so
         // paths are case-insensitive to callers.
         fileSystemName = "NTFS";
-        maximumComponentLength = 255;
+        maximumComponentLength = GarvolinPathTools.MaxComponentLength;
         features = FileSystemFeatures.CasePreservedNames | FileSystemFeatures.UnicodeOnDisk;
         return DokanResult.Success;
     }
