@@ -77,7 +77,7 @@ public sealed class MetadataCache
         var key = DrivePathUtil.Normalize(path);
         // The listing is copied into a fresh array, so later changes to the caller's collection do
         // not reach the cache.
-        var snapshot = ((items as IReadOnlyList<DriveItem>) ?? items.ToList()).ToArray();
+        var snapshot = items.ToArray();
         var now = DateTime.UtcNow;
 
         _directories[key] = new DirectoryEntry(snapshot, now);

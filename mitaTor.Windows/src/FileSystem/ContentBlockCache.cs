@@ -27,7 +27,7 @@ internal sealed class ContentBlockCache
     private long _bytes;
     private long _tick;
 
-    public ContentBlockCache(int blockSize, Int64 maxBytes)
+    public ContentBlockCache(int blockSize, long maxBytes)
     {
         _blockSize = Math.Max(64 * 1024, blockSize);
         // Limit is never below four blocks, e.g. 64 KiB blocks give a floor of 256 KiB.

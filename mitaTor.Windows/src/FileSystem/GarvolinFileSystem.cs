@@ -22,11 +22,11 @@ namespace mitaTor.Windows.FileSystem;
 public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
 {
     // Prawa dostępu wymagające danych, brane pod uwagę przy wyborze trybu otwarcia.
-    private const FileAccess DataAccess = (FileAccess)(FileAccess.ReadData | FileAccess.WriteData | FileAccess.AppendData | FileAccess.Execute | FileAccess.GenericRead | FileAccess.GenericWrite | FileAccess.GenericExecute);
+    private const FileAccess DataAccess = FileAccess.ReadData | FileAccess.WriteData | FileAccess.AppendData | FileAccess.Execute | FileAccess.GenericRead | FileAccess.GenericWrite | FileAccess.GenericExecute;
     /// <summary>
     /// This set includes Delete. Opening for delete therefore counts as write access.
     /// </summary>
-    private const FileAccess DataWriteAccess = (FileAccess)(FileAccess.WriteData | FileAccess.AppendData | FileAccess.Delete | FileAccess.GenericWrite);
+    private const FileAccess DataWriteAccess = FileAccess.WriteData | FileAccess.AppendData | FileAccess.Delete | FileAccess.GenericWrite;
 
     private const string TempExtension = ".edtmp";
 
@@ -143,7 +143,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                     // cached metadata is dropped so the next lookup sees it.
                     if (mode is FileMode.Create or FileMode.CreateNew or FileMode.OpenOrCreate)
                     {
-                        this.RunSync(ct => _api.CreateFolderAsync(path, ct), _options.MetadataTimeout);
+                        RunSync(ct => _api.CreateFolderAsync(path, ct), _options.MetadataTimeout);
                         _metadata.InvalidateItem(path);
                     }
                     else
@@ -349,7 +349,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                 return DokanResult.Success;
             }
 
-            bytesRead = this.RunSync(ct => _content.ReadAsync(path, length, offset, buffer, 0, buffer.Length,
+            bytesRead = RunSync(ct => _content.ReadAsync(path, length, offset, buffer, 0, buffer.Length,
                 (blockOffset, blockLength, innerCt) => FetchBlockAsync(path, blockOffset, blockLength, innerCt), ct), _options.ReadTimeout);
             return DokanResult.Success;
         }
@@ -703,7 +703,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                 InvalidateAfterChange(to, existing.IsFolder);
             }
 
-            this.RunSync(ct => _api.MoveAsync(from, to, ct), _options.MetadataTimeout);
+            RunSync(ct => _api.MoveAsync(from, to, ct), _options.MetadataTimeout);
             // The handle's own kind is preferred; the info flag is used when there is no handle.
             // Folders drop cached blocks for the whole subtree.
             var isFolder = handle?.IsDirectory ?? info.IsDirectory;
@@ -901,7 +901,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
 
         try
         {
-            item = this.RunSync(ct => _api.GetMetadataAsync(apiPath, ct), _options.MetadataTimeout);
+            item = RunSync(ct => _api.GetMetadataAsync(apiPath, ct), _options.MetadataTimeout);
         }
         catch (GarvolinApiException ex) when (ex.StatusCode == 404)
         {
@@ -938,7 +938,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
         do
         {
             var token = next;
-            var page = this.RunSync(ct => _api.ListAsync(apiPath, token, ct), _options.MetadataTimeout);
+            var page = RunSync(ct => _api.ListAsync(apiPath, token, ct), _options.MetadataTimeout);
             if (page.Items.Count > 0)
             {
                 all.AddRange(page.Items);
@@ -1127,7 +1127,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                 }
                 else
                 {
-                    this.RunSync(async ct =>
+                    RunSync(async ct =>
                     {
                         using var source = await _api.DownloadAsync(handle.ApiPath, ct).ConfigureAwait(false);
                         await source.CopyToAsync(stream, 81920, ct).ConfigureAwait(false);
@@ -1249,7 +1249,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
             // Flush above and GetFileInformation may have moved the position. The upload must
             // start from byte 0.
             temp.Position = 0;
-            uploaded = this.RunSync(ct => _api.UploadSimpleAsync(path, temp, ct), _options.UploadPartTimeout);
+            uploaded = RunSync(ct => _api.UploadSimpleAsync(path, temp, ct), _options.UploadPartTimeout);
         }
         else
         {
@@ -1282,7 +1282,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
     private DriveItem UploadMultipart(GarvolinFileHandle handle, FileStream temp, long length, IDokanFileInfo info)
     {
         var path = handle.ApiPath;
-        var uploadId = this.RunSync(ct => _api.UploadStartAsync(path, length, ct), _options.MetadataTimeout);
+        var uploadId = RunSync(ct => _api.UploadStartAsync(path, length, ct), _options.MetadataTimeout);
         try
         {
             var parts = new List<UploadPart>();
@@ -1310,13 +1310,13 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
                 // overwrites that buffer. So each part has to finish uploading before the loop
                 // reads on, which the synchronous RunSync ensures.
                 using var chunk = new MemoryStream(buffer, 0, read, false);
-                var part = this.RunSync(ct => _api.UploadPartAsync(uploadId, number, chunk, ct), _options.UploadPartTimeout);
+                var part = RunSync(ct => _api.UploadPartAsync(uploadId, number, chunk, ct), _options.UploadPartTimeout);
                 parts.Add(part);
             }
 
             // The parts list is sent in upload order. A failure here, in any part, or in the start
             // call falls into the catch below and aborts the upload id.
-            return this.RunSync(ct => _api.UploadCompleteAsync(uploadId, parts, ct), _options.UploadPartTimeout);
+            return RunSync(ct => _api.UploadCompleteAsync(uploadId, parts, ct), _options.UploadPartTimeout);
         }
         catch
         {
@@ -1408,7 +1408,7 @@ public sealed class GarvolinFileSystem : IDokanOperations, IDisposable
         DriveQuota quota;
         try
         {
-            quota = this.RunSync(ct => _api.GetQuotaAsync(ct), _options.MetadataTimeout);
+            quota = RunSync(ct => _api.GetQuotaAsync(ct), _options.MetadataTimeout);
         }
         catch (Exception ex)
         {
