@@ -325,15 +325,14 @@ public sealed class MitaTorMounter : IDisposable
         Write("Dysk garvoLin został odmontowany.");
     }
 
-    private ContentCache BezpiecznyBuforDyskowy(char letter)
+    private ContentCache? BezpiecznyBuforDyskowy(char letter)
     {
         // Bufor położony na montowanym dysku zastępowany jest buforem w domyślnym miejscu.
         ContentCache? buffer = _diskCache;
         if (buffer is null)
         {
-            // Null tells GarvolinFileSystem to create its own cache, hence the null-forgiving
-            // return.
-            return null!;
+            // Null tells GarvolinFileSystem to create its own cache.
+            return null;
         }
 
         try
@@ -341,7 +340,7 @@ public sealed class MitaTorMounter : IDisposable
             string? root = buffer.RootPath;
             if (string.IsNullOrWhiteSpace(root))
             {
-                return null!;
+                return null;
             }
 
             string fullRoot = Path.GetFullPath(root);
@@ -360,7 +359,7 @@ public sealed class MitaTorMounter : IDisposable
         catch (Exception ex)
         {
             Write("Nie udało się sprawdzić bufora dyskowego, pomijam go: " + ex.Message);
-            return null!;
+            return null;
         }
     }
 
