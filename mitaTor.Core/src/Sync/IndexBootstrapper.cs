@@ -262,27 +262,27 @@ public sealed class IndexBootstrapper
     private async Task<List<DriveItem>> PobierzCalyKatalogAsync(string sciezka, CancellationToken ct)
     {
         var wynik = new List<DriveItem>();
-        string? zetony = null;
+        string? zetonStrony = null;
 
         do
         {
             // Checked before each page so a long listing stops promptly.
             ct.ThrowIfCancellationRequested();
-            var strona = await _api.ListAsync(sciezka, zetony, ct).ConfigureAwait(false);
+            var strona = await _api.ListAsync(sciezka, zetonStrony, ct).ConfigureAwait(false);
             if (strona.Items.Count > 0)
             {
                 wynik.AddRange(strona.Items);
             }
 
-            zetony = strona.NextPageToken;
+            zetonStrony = strona.NextPageToken;
 
             // Bezpiecznik na katalogi z setkami tysięcy pozycji.
-            if (!string.IsNullOrEmpty(zetony) && wynik.Count > LimitElementowNaKatalog)
+            if (!string.IsNullOrEmpty(zetonStrony) && wynik.Count > LimitElementowNaKatalog)
             {
                 break;
             }
         }
-        while (!string.IsNullOrEmpty(zetony));
+        while (!string.IsNullOrEmpty(zetonStrony));
 
         return wynik;
     }

@@ -289,14 +289,14 @@ internal static class LateBinding
 
         try
         {
-            var kandydaci = typ;
+            var doUtworzenia = typ;
             if (typ.IsInterface || typ.IsAbstract)
             {
                 var konkretny = ZnajdzImplementacje(typ);
                 if (konkretny is null) return null;
-                kandydaci = konkretny;
+                doUtworzenia = konkretny;
             }
-            return Utworz(kandydaci, ctx, glebokosc + 1);
+            return Utworz(doUtworzenia, ctx, glebokosc + 1);
         }
         catch
         {

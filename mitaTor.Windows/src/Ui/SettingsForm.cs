@@ -90,14 +90,14 @@ public sealed class SettingsForm : Form
 
         // DialogResult.None keeps the form open on click; Zapisz closes it itself only after the
         // settings have been saved.
-        var przyciski = new Button
+        var zapisz = new Button
         {
             Text = "Zapisz",
             Location = new Point(234, 240),
             Size = new Size(80, 30),
             DialogResult = DialogResult.None
         };
-        przyciski.Click += (_, _) => Zapisz();
+        zapisz.Click += (_, _) => Zapisz();
 
         var anuluj = new Button
         {
@@ -112,10 +112,10 @@ public sealed class SettingsForm : Form
             etLitera, _litery, etLiteraInfo,
             etCache, _limitCache, _rozmiarCache, _wyczysc,
             _autostart,
-            przyciski, anuluj
+            zapisz, anuluj
         });
 
-        AcceptButton = przyciski;
+        AcceptButton = zapisz;
         CancelButton = anuluj;
     }
 
