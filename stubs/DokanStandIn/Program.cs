@@ -93,9 +93,9 @@ internal static class Program
             case "rm" when a.Length == 2:
                 return sterownik.Delete(a[1]);
             case "df" when a.Length == 1:
-                var info2 = new StandInFileInfo();
-                wynik = fs.GetDiskFreeSpace(out var wolne, out var razem, out _, info2);
-                fs.GetVolumeInformation(out var etykieta, out _, out var nazwaSystemu, out _, info2);
+                var dokanInfo = new StandInFileInfo();
+                wynik = fs.GetDiskFreeSpace(out var wolne, out var razem, out _, dokanInfo);
+                fs.GetVolumeInformation(out var etykieta, out _, out var nazwaSystemu, out _, dokanInfo);
                 Console.WriteLine($"{etykieta} ({nazwaSystemu}): wolne {wolne} B z {razem} B");
                 return wynik;
             default:
